@@ -14,7 +14,8 @@ namespace BadgeMakerDesignUI
 		{
 			InitializeComponent();
 
-			this.DataContext = new MainWindowViewModel();
+			UI.Attach(this, new MainWindowViewModel());
+			this.ContentRendered += (sender, e) => ((ViewModelBase)this.DataContext)["UIReadyCommand"].Execute(null);
 
 			// Resolved once, so restore and save use the same file.
 			_windowPlacementPath = BadgeMakerDesignUI.Branding.Brand.GetFilePath(BadgeMakerDesignUI.Branding.FilePath.WindowPlacement, BadgeMakerDesignUI.Branding.PathHistory.Current);

@@ -232,7 +232,7 @@ namespace BadgeMakerDesignUI
 			                                  });
 
 			// A design named at launch is opened once the license and metrics steps are done.
-			if (app.OpenCardDesignName != null)
+			if (app?.OpenCardDesignName != null)
 			{
 				OpenCardDesign(app.OpenCardDesignName);
 			}
@@ -1236,14 +1236,11 @@ namespace BadgeMakerDesignUI
 				if (missingFonts.Any())
 				{
 					string defaultFontName = "Arial";
-					// The message offers OK and Cancel while the check is against Yes, so the
-					// result must match that mapping in MessageBox; anything else aborts opening
-					// the design.
 					if (MessageBox.Show(
 						    Localizer.Instance.GetText("OpenCardDesign.ReplaceUnavailableFonts(fontNames)",
 						                               string.Join(", ", missingFonts)),
 						    Localizer.Instance.GetText("Common.Warning"),
-						    MessageBoxButtons.OKCancel) != MessageBoxResult.Yes)
+						    MessageBoxButtons.OKCancel) != MessageBoxResult.OK)
 					{
 						return;
 					}
@@ -1386,7 +1383,15 @@ namespace BadgeMakerDesignUI
 			// Each brand may embed its own watermark; when the resource is not present the worker
 			// gets null.
 			Uri uri = new Uri("pack://application:,,,/Branding/" + Brand.EmbeddedResourceFolderName + "/Images/watermark.png");
-			StreamResourceInfo streamInfo = Application.GetResourceStream(uri);
+			StreamResourceInfo streamInfo;
+			try
+			{
+				streamInfo = Application.GetResourceStream(uri);
+			}
+			catch (IOException)
+			{
+				return null;
+			}
 			if (streamInfo == null)
 			{
 				return null;

@@ -1,0 +1,10 @@
+namespace BadgeMakerDesignUI.Windows
+{
+	public partial class AboutWindow : System.Windows.Window
+	{
+		public AboutWindow()
+		{
+			InitializeComponent();
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace BadgeMakerDesignUI.Windows
+{
+	public partial class SettingsWindow : System.Windows.Window
+	{
+		public SettingsWindow()
+		{
+			InitializeComponent();
+		}
+	}
+}
