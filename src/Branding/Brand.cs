@@ -51,7 +51,7 @@ namespace BadgeMakerDesignUI.Branding
 		/// <summary>
 		/// The public half of the key that signs offline licenses.
 		/// </summary>
-		public static string LicenseValidationKey => "<RSAKeyValue><Modulus>PLACEHOLDER</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+		public static string LicenseValidationKey => "<RSAKeyValue><Modulus>xwUcgYyhmngebiAklTr5VtnILbDxvTkRf9FrzfRsI4/2AkZIfVwocECVtoV6m1dZitjmKmQL0KsSFJWvlpAVrXvchMoPS9mCA7y5ghtM+xSSu7KlSdVABPR+kIxPMgCM/2hn4ccdIfRONyg37VGqi9QUajEEZM8oUHqILTN2saqvFi8b6q9SKQZKZUns7iS1EdBLVXItAOORXwLjqB0q+D9Fm7mnntdj5UzNpMHnJVx0hJzCnsvrCG282aBvcH+ppSYSH1WYL2FJpbKh0iR1CJDAZSLv2xp2YUweeURGLDG0hoBU2GzC4tkkvhoXpq49pJUnpYtienWiejve0GaH4Q==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 		public static string OnlineServicesURL => "http://localhost/services/";
 		public static string DynamicResourceDownloadURL => "http://localhost/resources/";
 		public static string UserGuideURL => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UserGuide.html");

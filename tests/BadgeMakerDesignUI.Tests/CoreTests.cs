@@ -23,7 +23,7 @@ namespace BadgeMakerDesignUI.Tests
 
 		internal static void LoadEnglishStringTable()
 		{
-			var assembly = typeof(App).Assembly;
+			var assembly = typeof(Localizer).Assembly;
 			using (var stream = assembly.GetManifestResourceStream("BadgeMakerDesignUI.Branding.Default.Languages.translation en.xml"))
 			{
 				Localizer.Instance.LoadStringTable("en", stream);
@@ -108,7 +108,7 @@ namespace BadgeMakerDesignUI.Tests
 
 			Assert.Contains("Printer 7", Localizer.Instance.GetText("Menu.QuickPrintCardMenuHeader(printerName)", "Printer 7"));
 			Assert.Equal("No.Such.Key", Localizer.Instance.GetText("No.Such.Key"));
-			Assert.Contains(Assembly.GetAssembly(typeof(App)).GetName().Version.ToString(), new AboutWindowViewModel().ApplicationVersion);
+			Assert.Contains(typeof(Localizer).Assembly.GetName().Version.ToString(), new AboutWindowViewModel().ApplicationVersion);
 		}
 
 		[Fact]

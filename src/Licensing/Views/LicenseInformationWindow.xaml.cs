@@ -1,0 +1,10 @@
+namespace BadgeMakerShared.Views.Licensing
+{
+	public partial class LicenseInformationWindow : System.Windows.Window
+	{
+		public LicenseInformationWindow()
+		{
+			InitializeComponent();
+		}
+	}
+}

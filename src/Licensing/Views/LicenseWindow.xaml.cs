@@ -1,0 +1,10 @@
+namespace BadgeMakerShared.Views.Licensing
+{
+	public partial class LicenseWindow : System.Windows.Window
+	{
+		public LicenseWindow()
+		{
+			InitializeComponent();
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace BadgeMakerDesignUI.Windows.Importing
+{
+	public partial class ImportDesignWindow : System.Windows.Window
+	{
+		public ImportDesignWindow()
+		{
+			InitializeComponent();
+		}
+	}
+}

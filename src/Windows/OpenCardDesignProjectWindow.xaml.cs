@@ -1,0 +1,10 @@
+namespace BadgeMakerDesignUI.Windows
+{
+	public partial class OpenCardDesignProjectWindow : System.Windows.Window
+	{
+		public OpenCardDesignProjectWindow()
+		{
+			InitializeComponent();
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace BadgeMakerDesignUI.Windows.Printing
+{
+	public partial class PrintCardWindow : System.Windows.Window
+	{
+		public PrintCardWindow()
+		{
+			InitializeComponent();
+		}
+	}
+}
