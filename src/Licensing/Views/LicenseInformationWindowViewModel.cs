@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Windows;
 using BMOnlineServices.Resources;
 using Licensing;
@@ -33,20 +32,15 @@ namespace BadgeMakerShared.Views.Licensing
 			_logger = logger;
 			_metrics = metrics;
 			Edition = Localizer.Instance.GetText(licenseDisplayNameKey);
-			AddonsVisibility = areAddonsVisible ? Visibility.Visible : Visibility.Collapsed;
 			_licensingModel.LicenseValid += LicensingModel_LicenseValid;
 		}
 
 		public string Edition { get; }
-		public Visibility AddonsVisibility { get; }
 		public string LicenseKey => _licensingModel.GetLicenseKey();
 
 		public string Expiration => _licensingModel.HasExpirationDate()
 			? _licensingModel.GetExpirationDate().ToShortDateString()
 			: Localizer.Instance.GetText("LicenseInformation.NoExpiration");
-
-		public string Addons => string.Join(", ", Enum.GetValues(typeof(LicensingModel.LicensedFeatures)).Cast<LicensingModel.LicensedFeatures>()
-			.Where(_licensingModel.IsFeatureEnabled).Select(feature => Localizer.Instance.GetText("License.Feature." + feature)));
 
 		public bool OnWindowClose()
 		{

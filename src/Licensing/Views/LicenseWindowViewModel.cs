@@ -96,12 +96,6 @@ namespace BadgeMakerShared.Views.Licensing
 			}
 		}
 
-		[CommandPredicate]
-		public bool CanLoadLicenseFileCommand()
-		{
-			return LoadLicenseFileVisibility == Visibility.Visible;
-		}
-
 		[Command]
 		public void CancelCommand()
 		{
