@@ -107,7 +107,7 @@ namespace BadgeMakerDesignUI
 				var marker = Branding.Brand.GetFilePath(Branding.FilePath.ExampleProjectsCopiedMarker, Branding.PathHistory.Current);
 				if (!System.IO.File.Exists(marker))
 				{
-					var baseFolder = System.IO.Path.GetDirectoryName("C:\\Program Files (x86)\\NortaRo\\BadgeMaker\\Design");
+					var baseFolder = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 					this.Logger.Info("Copying example projects to " + Branding.Brand.GetFolderPath(Branding.FolderPath.DefaultProjectsFolder, Branding.PathHistory.Current) + ".");
 					Examples.CopyExampleProjects(baseFolder, Branding.Brand.GetFolderPath(Branding.FolderPath.DefaultProjectsFolder, Branding.PathHistory.Current));
 					this.Logger.Info("Copying example designs to " + Branding.Brand.GetFolderPath(Branding.FolderPath.DefaultDesignProjectsFolder, Branding.PathHistory.Current) + ".");

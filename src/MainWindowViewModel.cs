@@ -829,7 +829,10 @@ namespace BadgeMakerDesignUI
 				{
 					foreach (CardDesignProjectViewModel cardDesignProjectVM in unsavedDesigns)
 					{
-						SaveCardDesign(cardDesignProjectVM);
+						if (!SaveCardDesign(cardDesignProjectVM))
+						{
+							return false;
+						}
 					}
 				}
 			}
@@ -944,6 +947,7 @@ namespace BadgeMakerDesignUI
 			catch (Exception ex)
 			{
 				Logger.Warning($"Failed to save card design '{cardDesignProjectVM.CardDesignName}' under a different name:", ex);
+				ExceptionReportBox.Show(Localizer.Instance.GetText("SaveCardDesign.SaveFailedMessageTitle"), ex, Metrics);
 			}
 		}
 
@@ -1124,9 +1128,9 @@ namespace BadgeMakerDesignUI
 					return;
 				}
 
-				if (result == MessageBoxResult.Yes)
+				if (result == MessageBoxResult.Yes && !SaveCardDesign(cardDesignProjectVM))
 				{
-					SaveCardDesign(cardDesignProjectVM);
+					return;
 				}
 			}
 
@@ -1270,17 +1274,17 @@ namespace BadgeMakerDesignUI
 			}
 		}
 
-		private void SaveCardDesign(CardDesignProjectViewModel cardDesignProjectVM)
+		private bool SaveCardDesign(CardDesignProjectViewModel cardDesignProjectVM)
 		{
 			try
 			{
 				_cardDesignProjectStore.SaveCardDesign(cardDesignProjectVM.CardDesignProject);
 				cardDesignProjectVM.OnSave();
+				return true;
 			}
 			catch (Exception ex)
 			{
-				// A failed save is reported but not rethrown, so callers such as OnWindowClose go
-				// on and close even when a save failed.
+				// A failed save is reported and gives false, so closing callers keep the design open.
 				Logger.Warning($"Failed to save card design '{cardDesignProjectVM?.CardDesignName}':", ex);
 				if (ex is ProjectStoreException psex)
 				{
@@ -1290,6 +1294,7 @@ namespace BadgeMakerDesignUI
 				{
 					ExceptionReportBox.Show(Localizer.Instance.GetText("SaveCardDesign.SaveFailedMessageTitle"), ex, Metrics);
 				}
+				return false;
 			}
 		}
 
