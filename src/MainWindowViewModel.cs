@@ -327,7 +327,7 @@ namespace BadgeMakerDesignUI
 
 		private void LicensingModel_LicenseInvalid_Startup(LicensingModel.Status status)
 		{
-			Logger.Info(string.Format("License invalid: {0}.", status));
+			Logger.Info("License invalid: {0}.", status);
 			if (_licenseWindowIsVisible)
 			{
 				return;
@@ -761,7 +761,7 @@ namespace BadgeMakerDesignUI
 					}
 					catch (Exception ex)
 					{
-						Logger.Warning($"Failed to read crash report: ", ex);
+						Logger.Warning("Failed to read crash report: ", ex);
 						// A report that cannot be read is still removed, so a damaged file does
 						// not fail on every start.
 						try
@@ -770,7 +770,7 @@ namespace BadgeMakerDesignUI
 						}
 						catch (Exception ex2)
 						{
-							Logger.Warning($"Failed to remove corrupt crash report: ", ex2);
+							Logger.Warning("Failed to remove corrupt crash report: ", ex2);
 						}
 					}
 				}
