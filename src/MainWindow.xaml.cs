@@ -18,7 +18,7 @@ namespace BadgeMakerDesignUI
 			this.ContentRendered += (sender, e) => ((ViewModelBase)this.DataContext)["UIReadyCommand"].Execute(null);
 
 			// Resolved once, so restore and save use the same file.
-			_windowPlacementPath = BadgeMakerDesignUI.Branding.Brand.GetFilePath(BadgeMakerDesignUI.Branding.FilePath.WindowPlacement, BadgeMakerDesignUI.Branding.PathHistory.Current);
+			_windowPlacementPath = Branding.Brand.GetFilePath(Branding.FilePath.WindowPlacement, Branding.PathHistory.Current);
 		}
 
 		/// <summary>
